@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Managed.Common.Utilities;
 using Newtonsoft.Json;
 using NLog;
 using IxriVex.DatabaseEngine.Infrastructure;
@@ -704,6 +703,7 @@ connection.QueryResultSet("SELECT table_name FROM information_schema.tables WHER
             {
                var q = $"INSERT INTO FinalTemp{table.Name} (Id) SELECT DISTINCT Id FROM Temp{table.Name} WHERE Temp{table.Name}.{TimeSeriesDbSchemaHelper.TempRecUpdate}=0";
                connection.ExecuteNonQuery(q);
+               connection.ExecuteNonQuery($"INSERT INTO FinalTemp{table.Name} BY NAME SELECT * FROM {table.Name} WHERE Id IN (SELECT Id FROM Temp{table.Name} WHERE {TimeSeriesDbSchemaHelper.TempRecUpdate}=1)");
             }
             var columns = new List<string> { "Id" };
             foreach (var field in table.Fields)
@@ -717,7 +717,7 @@ connection.QueryResultSet("SELECT table_name FROM information_schema.tables WHER
                   var as1 =
                      $"T_{refColunmName} as (SELECT Id, Last({refColunmName}) AS {refColunmName} FROM Temp{table.Name} WHERE {refColunmName}>0 GROUP BY Id, {TimeSeriesDbSchemaHelper.TempRecId}, {TimeSeriesDbSchemaHelper.TempRecUpdate} ORDER BY {TimeSeriesDbSchemaHelper.TempRecUpdate} NULLS FIRST, {TimeSeriesDbSchemaHelper.TempRecId} NULLS FIRST)";
                   var expr =
-                     $"COALESCE((Select {refColunmName} from T_{refColunmName} WHERE T_{refColunmName}.Id = FT.Id),0)";
+                     $"COALESCE((Select {refColunmName} from T_{refColunmName} WHERE T_{refColunmName}.Id = FT.Id),FT.{refColunmName},0)";
                   var q =
                      $"WITH {as1} UPDATE FinalTemp{table.Name} FT SET {refColunmName}={expr}";
                   connection.ExecuteNonQuery(q);
@@ -729,7 +729,7 @@ connection.QueryResultSet("SELECT table_name FROM information_schema.tables WHER
                   var as0 =
                      $"T_{columnName} as (SELECT Id, LAST ({columnName}) as {columnName} FROM Temp{table.Name} WHERE {columnName} IS NOT NULL GROUP BY Id, {TimeSeriesDbSchemaHelper.TempRecId},{TimeSeriesDbSchemaHelper.TempRecUpdate} ORDER BY {TimeSeriesDbSchemaHelper.TempRecUpdate} NULLS FIRST, {TimeSeriesDbSchemaHelper.TempRecId} NULLS FIRST)";
                   var expr =
-                     $"(SELECT {columnName} FROM T_{columnName} WHERE T_{columnName}.Id = FT.Id)";
+                     $"COALESCE((SELECT {columnName} FROM T_{columnName} WHERE T_{columnName}.Id = FT.Id),FT.{columnName})";
                   var q =
                      $"WITH {as0} UPDATE FinalTemp{table.Name} FT SET {columnName}={expr}";
                   connection.ExecuteNonQuery(q);
@@ -738,7 +738,7 @@ connection.QueryResultSet("SELECT table_name FROM information_schema.tables WHER
             {
                var columnsText = string.Join(",", columns);
                {
-                  var q = $"DELETE FROM {table.Name} WHERE Id IN (SELECT DISTINCT Id FROM Temp{table.Name} WHERE Temp{table.Name}.{TimeSeriesDbSchemaHelper.TempRecUpdate}=0)";
+                  var q = $"DELETE FROM {table.Name} WHERE Id IN (SELECT DISTINCT Id FROM Temp{table.Name})";
                   connection.ExecuteNonQuery(q);
                }
                {

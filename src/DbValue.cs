@@ -1,0 +1,8 @@
+namespace IxriVex
+{
+   public class DbValue
+   {
+      public string ValueId { get; set; }
+      public string ValueText { get; set; }
+   }
+}

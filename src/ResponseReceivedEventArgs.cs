@@ -1,0 +1,9 @@
+using System;
+
+namespace IxriVex
+{
+  public class ResponseReceivedEventArgs : EventArgs
+  {
+    public TimeSeriesDbQueryProgress Progress { get; set; }
+  }
+}

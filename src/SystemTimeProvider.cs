@@ -1,0 +1,12 @@
+using System;
+
+namespace IxriVex
+{
+    public class SystemTimeProvider : ICurrentTimeProvider
+    {
+        public DateTime GetCurrentTime()
+        {
+            return DateTime.UtcNow;
+        }
+    }
+}
