@@ -484,7 +484,7 @@ namespace IxriVex
           }
 
           dbFile.RecordCounts = GetRecordCounts(db);
-          dbFile.DatabaseUid = db.GetDatabaseUid();
+          dbFile.DatabaseUid ??= db.GetDatabaseUid();
           dbFile.UpdateMemoryUsage(db.QueryDbSize());
         });
 

@@ -61,7 +61,7 @@ namespace IxriVex.Tests
             }
         }
 
-        private static void Execute(string folder, string sql)
+        internal static void Execute(string folder, string sql)
         {
             using var connection = new System.Data.SQLite.SQLiteConnection($"Data Source={Path.Combine(folder, "Index.db")};Pooling=false");
             connection.Open();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using IxriVex.IndexDb;
 using IxriVex.Serialization;
 using Xunit;
 
@@ -19,11 +20,15 @@ namespace IxriVex.Tests
         public void OpensAFolderAndReportsItsChannelsAndStatus()
         {
             File.WriteAllText(Path.Combine(_folder, "bad.duckdb"), "not a database");
+            using var index = new IndexDatabase(Path.Combine(_folder, "Index.db"));
+            index.Initialize();
+            index.InsertOrUpdate(new DbFileIndexRecord { Filename = "gone.duckdb" });
             var db = Open();
 
             Assert.Empty(_handler.Channels.Single());
             Assert.Contains("bad.duckdb", _handler.Statuses.Single().Single().Message);
-            Assert.True(File.Exists(Path.Combine(_folder, "Index.db")));
+            Assert.Equal(DbFileStatus.Fatal, index.GetDbFileRecord("bad.duckdb").DbFileStatus);
+            Assert.Null(index.GetDbFileRecord("gone.duckdb"));
             db.Terminate();
         }
 
@@ -148,6 +153,12 @@ namespace IxriVex.Tests
             var reopened = Open();
             Assert.Equal(new[] { "ch1" }, _handler.Channels.Last());
             Assert.Single(Query(reopened, new QueryRequest { RequestId = 1, MaxRecords = 10 }).Rows);
+            reopened.Terminate();
+
+            IndexDatabaseTests.Execute(_folder, "DELETE FROM DbFile");
+            reopened = Open();
+            Assert.Equal(new[] { "ch1" }, _handler.Channels.Last());
+            Assert.Single(Query(reopened, new QueryRequest { RequestId = 2, MaxRecords = 10, StartTime = Day1, EndTime = Day1.AddDays(1) }).Rows);
             reopened.Terminate();
         }
 
