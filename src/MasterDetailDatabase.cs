@@ -299,8 +299,7 @@ namespace IxriVex
 
       foreach (var path in Directory.GetFiles(_config.Path, "*.duckdb"))
       {
-        var record = records.GetValueOrDefault(Path.GetFileName(path));
-        records.Remove(Path.GetFileName(path));
+        records.Remove(Path.GetFileName(path), out var record);
 
         var dbFile = new DbFile(path, record?.StartTime != null ? new DateTime(record.StartTime.Value, DateTimeKind.Utc) : ReadStartTime(path), OpenDbAsync, null, null);
         _dbIntervals.AddFile(dbFile);
@@ -468,7 +467,6 @@ namespace IxriVex
         UpdateAvailability();
 
         var dbFile = GetWriteFile(request);
-        var channels = GetDataChannels();
         var channel = request.MasterRecord?.DataChannel;
 
         Use(dbFile, db =>
@@ -488,14 +486,12 @@ namespace IxriVex
           dbFile.UpdateMemoryUsage(db.QueryDbSize());
         });
 
-        if (channel != null)
-        {
-          dbFile.UpdateDataChannels(new[] { channel });
-        }
+        // A channel is new to the database when this file adds it and no other file holds it.
+        var isNewChannel = channel != null && dbFile.UpdateDataChannels(new[] { channel }) && GetFiles().Count(x => x.DataChannels.Contains(channel)) == 1;
 
         StoreIndexRecord(dbFile);
 
-        if (channel != null && !channels.Contains(channel))
+        if (isNewChannel)
         {
           _handler?.OnChannelListUpdated(new ChannelListUpdatedEventArgs { DataChannels = GetDataChannels() });
         }

@@ -3,7 +3,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -21,8 +20,7 @@ namespace IxriVex.DuckDb
         {
             _connection = connection;
             _path = path;
-            if (_connection.State != ConnectionState.Open)
-                _connection.Open();
+            _connection.Open();
 
             // The SQL of UpdateFromTemp reads the first of several rows from a scalar subquery,
             // which DuckDB refuses unless this setting is off.
