@@ -22,7 +22,7 @@ namespace IxriVex
         {
             _interval = dbIntervals._interval;
             _files = new Dictionary<string, DbFile>(dbIntervals._files, StringComparer.OrdinalIgnoreCase);
-            _map = new SortedDictionary<DateTime, DbInterval>(dbIntervals._map);
+            _map = new SortedDictionary<DateTime, DbInterval>(dbIntervals._map.ToDictionary(x => x.Key, x => x.Value.Clone()));
         }
 
         // Methods

@@ -50,7 +50,7 @@ namespace IxriVex
             if (string.IsNullOrWhiteSpace(field.ColumnName))
             {
               //  if Alias is column name check are another column names
-              if (string.IsNullOrEmpty(field.Alias) == false && table.Fields.All(x => string.Equals(x.ColumnName, field.Alias, StringComparison.OrdinalIgnoreCase) == false) && (baseTable?.DbTable.Fields.All(x => string.Equals(x.ColumnName, field.Alias, StringComparison.OrdinalIgnoreCase) == false) ?? true))
+              if (string.IsNullOrEmpty(field.Alias) == false && table.Fields.All(x => string.Equals(x.ColumnName, "F_" + field.Alias, StringComparison.OrdinalIgnoreCase) == false) && (baseTable?.DbTable.Fields.All(x => string.Equals(x.ColumnName, "F_" + field.Alias, StringComparison.OrdinalIgnoreCase) == false) ?? true))
               {
                 field.ColumnName = "F_" + field.Alias;
               }

@@ -62,6 +62,7 @@ namespace IxriVex.DuckDb
             return;
          }
          _disposed = true;
+         GC.SuppressFinalize(this);
          _readerWriterLock.Dispose();
          _database?.Dispose();
          Logger.Trace("Disposed " + (Path == null ? string.Empty : System.IO.Path.GetFileName(Path)));
@@ -138,6 +139,7 @@ namespace IxriVex.DuckDb
                      catch (Exception ex)
                      {
                         Logger.Warn(ex);
+                        throw;
                      }
                   }
                }

@@ -84,11 +84,11 @@ namespace IxriVex.Tests
             using (var db = new DuckDbMasterDetailDatabase(path))
             {
                 db.Initialize();
-                var schema = Schema(first, new DbField { Id = "second", DataType = DbFieldDataType.Int32 });
+                var schema = Schema(first, new DbField { Id = "second", DataType = DbFieldDataType.Int32 }, new DbField { Id = "third", Alias = "Same", DataType = DbFieldDataType.Int32 }, new DbField { Id = "fourth", Alias = "Same", DataType = DbFieldDataType.Int32 });
                 db.SetSchema(schema);
                 var transactions = new Dictionary<string, long>();
-                db.Write(new[] { new WriteRequest { TransactionId = "a", MasterRecord = new MasterRecord { StartTime = T0, EndTime = T0, Fields = new() { ["first"] = 1, ["second"] = 2 } } } }, ref transactions);
-                Assert.Equal(new object[] { 1, 2 }, Query(db, schema, SortOrder.Asc, 1, "first", "second").Rows.Single());
+                db.Write(new[] { new WriteRequest { TransactionId = "a", MasterRecord = new MasterRecord { StartTime = T0, EndTime = T0, Fields = new() { ["first"] = 1, ["second"] = 2, ["third"] = 3, ["fourth"] = 4 } } } }, ref transactions);
+                Assert.Equal(new object[] { 1, 2, 3, 4 }, Query(db, schema, SortOrder.Asc, 1, "first", "second", "third", "fourth").Rows.Single());
             }
         }
 

@@ -217,6 +217,8 @@ namespace IxriVex.Tests
             Assert.Equal(new[] { Day1 }, intervals.GetIntervals(Day1.AddHours(12), Day1.AddDays(2)).Select(x => x.StartTime));
             Assert.Equal(new[] { Day1.AddDays(2) }, intervals.GetIntervals(Day1.AddDays(1).AddHours(1), null).Select(x => x.StartTime));
 
+            intervals.Clone().Remove(c);
+            Assert.Same(c, intervals.GetInterval(c.StartTime).Files.Single());
             intervals.Remove(c);
             Assert.Null(intervals.GetInterval(c.StartTime));
             Assert.Null(intervals.GetFile("c"));
