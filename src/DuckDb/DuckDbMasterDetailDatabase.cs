@@ -19,8 +19,8 @@ namespace IxriVex.DuckDb
    {
       #region Fields
 
-      private const string DbId = "B770F694-7624-46A2-8E44-F1433E9A84B8";
-      private const int Version = 1;
+      private const string DbId = DbDetails.TimeSeriesDatabaseGuid;
+      private const int Version = DbDetails.TimeSeriesRequiredVersion;
 
       private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 

@@ -241,8 +241,8 @@ CREATE INDEX DbFile_DatabaseUid_IDX ON DbFile (DatabaseUid);
             // start.
             connection.Execute("INSERT INTO DbDetails (DbId, DbVersion) VALUES (@DbId, @DbVersion);", new DbDetails
             {
-                DbId = "C3C2D04C-E435-4D19-868F-80C2FF394F50",
-                DbVersion = 1
+                DbId = DbDetails.TimeSeriesIndexDatabaseGuid,
+                DbVersion = DbDetails.TimeSeriesIndexRequiredVersion
             }, transaction: transaction);
         }
 
@@ -306,13 +306,13 @@ CREATE INDEX DbFile_DatabaseUid_IDX ON DbFile (DatabaseUid);
 
             var dbDetails = GetDbDetails(connection, null);
             // A file carrying a different id is refused before anything in it is changed.
-            if (dbDetails.DbId != "C3C2D04C-E435-4D19-868F-80C2FF394F50")
+            if (dbDetails.DbId != DbDetails.TimeSeriesIndexDatabaseGuid)
                 throw new InvalidOperationException("Wrong database id");
 
             // Any version other than 1, higher or lower, drops every table and recreates the
             // schema. All indexed rows are lost and have to be written again, and VACUUM then
             // reclaims the freed pages.
-            if (dbDetails.DbVersion != 1)
+            if (dbDetails.DbVersion != DbDetails.TimeSeriesIndexRequiredVersion)
             {
                 using (var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted))
                 {
