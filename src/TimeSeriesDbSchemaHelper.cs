@@ -40,10 +40,10 @@ namespace IxriVex
 
         public IEnumerable<DbTable> EnumerateTables()
         {
-            if ((object)MasterTable != null)
+            if (MasterTable != null)
                 yield return MasterTable;
 
-            if ((object)DetailTable != null)
+            if (DetailTable != null)
                 yield return DetailTable;
         }
 

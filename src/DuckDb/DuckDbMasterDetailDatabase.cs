@@ -297,7 +297,7 @@ namespace IxriVex.DuckDb
          using (var connection = GetDbConnection())
          {
             var val = GetDbValue(connection, "StartTime")?.ValueText;
-            value = long.TryParse(val, out var l) ? new DateTime(l, DateTimeKind.Utc) : (DateTime?)null;
+            value = long.TryParse(val, out var l) ? new DateTime(l, DateTimeKind.Utc) : null;
             value = value?.AsUtc();
          }
          return value;
@@ -310,8 +310,7 @@ namespace IxriVex.DuckDb
          using (AcquireLock(LockMode.Read))
          using (var connection = GetDbConnection())
          {
-            var uid = GetDbValue(connection, "DatabaseUid")?.ValueText;
-            return uid;
+            return GetDbValue(connection, "DatabaseUid")?.ValueText;
          }
       }
 
@@ -407,8 +406,7 @@ connection.QueryResultSet("SELECT table_name FROM information_schema.tables WHER
          using (AcquireLock(LockMode.Read))
          using (var connection = GetDbConnection())
          {
-            var val = GetDbValue(connection, "DbSchema")?.ValueText;
-            return val;
+            return GetDbValue(connection, "DbSchema")?.ValueText;
          }
       }
 
@@ -541,8 +539,7 @@ connection.QueryResultSet("SELECT table_name FROM information_schema.tables WHER
          }
          else
          {
-            var colName = field.ColumnName;
-            connection.ExecuteNonQuery($"ALTER TABLE {tableName} DROP COLUMN {colName}");
+            connection.ExecuteNonQuery($"ALTER TABLE {tableName} DROP COLUMN {columnName}");
          }
 
       }
@@ -632,8 +629,7 @@ connection.QueryResultSet("SELECT table_name FROM information_schema.tables WHER
       {
          Logger.Trace("");
          const string textSql = "SELECT table_name from information_schema.tables;";
-         var tables = connection.QueryResultSet(textSql).Select(x=>x.GetStringValue(0)).ToArray();
-         return tables;
+         return connection.QueryResultSet(textSql).Select(x=>x.GetStringValue(0)).ToArray();
       }
 
       private void Initialize(DuckDbConnection connection)
@@ -675,8 +671,7 @@ connection.QueryResultSet("SELECT table_name FROM information_schema.tables WHER
       {
          var schema = JsonConvert.DeserializeObject<TimeSeriesDbSchema>(GetDbValue(connection, "DbSchema")?.ValueText ?? "");
          schema?.EffectiveSchema?.Upgrade();
-         var sch = new TimeSeriesDbSchemaHelper(schema);
-         return sch;
+         return new TimeSeriesDbSchemaHelper(schema);
       }
 
       private void SetDbValue(DuckDbConnection connection, DbValue dbValue)
