@@ -504,12 +504,12 @@ connection.QueryResultSet("SELECT table_name FROM information_schema.tables WHER
       {
          using (Logger.TraceDuration(x => $"Elapsed {x.TotalMilliseconds}ms."))
          {
-            var masterMasterColumns = new List<string> {
+            var tempMasterColumns = new List<string> {
                $"{TimeSeriesDbSchemaHelper.TempRecId} BIGINT",
                $"{TimeSeriesDbSchemaHelper.TempRecUpdate} INTEGER"
             };
-            masterMasterColumns.AddRange(schema.MasterTable.Fields.SelectMany(field => GetFieldSqls(schema.MasterTable.Name, field, null, false, false, true)));
-            connection.ExecuteNonQuery($"CREATE OR REPLACE TEMP TABLE TempRecord({string.Join(", ", masterMasterColumns)})");
+            tempMasterColumns.AddRange(schema.MasterTable.Fields.SelectMany(field => GetFieldSqls(schema.MasterTable.Name, field, null, false, false, true)));
+            connection.ExecuteNonQuery($"CREATE OR REPLACE TEMP TABLE TempRecord({string.Join(", ", tempMasterColumns)})");
 
             var masterColumns = new List<string>();
             masterColumns.AddRange(schema.MasterTable.Fields.SelectMany(field => GetFieldSqls(schema.MasterTable.Name, field, null, false, false, false)));
